@@ -7,7 +7,7 @@ namespace UglyYuleSweaters
     /// </summary>
     enum FestiveSet { None, UglyYule, Santa, Summer }
 
-    enum Garment { Coat, Trousers, BodyCoat, Sweater, BodySweater, Shirt, Shorts, Plain }
+    enum Garment { SantaBelt, SantaLegs, FurCoat, Crop, Sweater, BeachTorso, BeachLegs, Plain }
 
     /// <summary>
     /// Stored as a byte, so at most 256 regions can exist; appending new values at the end keeps
@@ -15,6 +15,6 @@ namespace UglyYuleSweaters
     /// </summary>
     enum Region : byte
     {
-        None, Base, Trim, Belt, Buckle, Boot, BootTrim, Rib, Hidden, Fill, Sleeve,
+        None, Base, Trim, Belt, Buckle, Boot, BootTrim, Glove, Lace, Yarn, Cuff,
     }
 }

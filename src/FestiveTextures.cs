@@ -304,7 +304,7 @@ namespace UglyYuleSweaters
 
         internal static Texture2D KnitTexture(Texture src, FestivePattern pattern, int stitchesAcross,
             float shadeStrength, SkinnedMeshRenderer regionMesh = null,
-            Garment garment = Garment.Coat, string label = null,
+            Garment garment = Garment.SantaBelt, string label = null,
             bool tileX2 = false, bool tileY2 = false, bool chestMotifs = true)
         {
             if (src == null) return null;
@@ -346,7 +346,7 @@ namespace UglyYuleSweaters
                 catch (System.Exception e) { Plugin.Log.LogWarning($"Region map failed for {label}: {e.Message}"); }
             }
 
-            bool chest = chestMotifs && garment != Garment.Trousers && garment != Garment.Shorts;
+            bool chest = chestMotifs && garment != Garment.SantaLegs && garment != Garment.BeachLegs;
             // The motif flag is shared static state and is reset in finally so a failure during
             // knitting cannot leave it disabled for the next texture.
             FestivePatterns.ChestMotifs = chest;

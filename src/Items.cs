@@ -12,7 +12,7 @@ namespace UglyYuleSweaters
         public int Amount;
         public int PerLevel;
 
-        public Req(string item, int amount, int perLevel)
+        public Req(string item, int amount, int perLevel = 0)
         {
             Item = item;
             Amount = amount;

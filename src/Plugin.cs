@@ -139,7 +139,7 @@ namespace UglyYuleSweaters
         {
             // Null-conditional because Awake may have stopped before the Harmony instance was
             // created.
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(ModGUID);
         }
     }
 

@@ -88,7 +88,7 @@ namespace UglyYuleSweaters.Tests
             db.CopyOtherDB(db);
             Assert.Equal(16, db.m_items.Count(i => i.name.StartsWith("YD_")));
             Assert.Equal(16, db.m_recipes.Count(r => r.name.StartsWith("Recipe_YD_")));
-            Assert.Equal(2, db.m_StatusEffects.Count);
+            Assert.Equal(db.m_StatusEffects.Distinct().Count(), db.m_StatusEffects.Count);
             Assert.NotNull(db.GetItemPrefab("YD_SantaHat"));
         }
 

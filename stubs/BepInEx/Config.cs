@@ -112,13 +112,12 @@ namespace BepInEx.Configuration
         internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, ConfigDescription description)
             : base(file, section, key, description)
         {
-            Default = defaultValue;
+            DefaultValue = defaultValue;
             _value = Clamp(defaultValue);
         }
 
-        public T Default { get; }
         public override Type SettingType => typeof(T);
-        public override object DefaultValue => Default;
+        public override object DefaultValue { get; }
         public override object BoxedValue => _value;
 
         public T Value

@@ -7,8 +7,6 @@ namespace UnityEngine
 {
     public static class Mathf
     {
-        public const float PI = MathF.PI;
-
         public static int RoundToInt(float f) => (int)MathF.Round(f, MidpointRounding.ToEven);
         public static int FloorToInt(float f) => (int)MathF.Floor(f);
         public static int Max(int a, int b) => a > b ? a : b;

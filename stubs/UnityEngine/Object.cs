@@ -39,8 +39,6 @@ namespace UnityEngine
 
         public override int GetHashCode() => _id;
 
-        public override string ToString() => name;
-
         // There is no frame end here, so Destroy acts at once.
         public static void Destroy(Object obj) => DestroyImmediate(obj);
 
@@ -157,8 +155,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)_components[0];
-
-        public bool activeSelf => _active;
 
         public bool activeInHierarchy => _active && (transform._parent == null || transform._parent.gameObject.activeInHierarchy);
 

@@ -147,8 +147,6 @@ namespace UnityEngine
 
         public TextureFormat format { get; private set; }
 
-        public bool isReadable => _cpu != null;
-
         private Color32[] Readable => _cpu ?? throw new InvalidOperationException($"Texture '{name}' is not readable.");
 
         public Color32[] GetPixels32() => (Color32[])Readable.Clone();
@@ -230,11 +228,10 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Rect textureRect => rect;
-        public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
-            => new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
+            => new Sprite { texture = texture, rect = rect, pixelsPerUnit = pixelsPerUnit };
     }
 
     public static class SystemInfo
@@ -254,16 +251,14 @@ namespace UnityEngine
 
     public enum TextureFormat { RGBA32 = 4, DXT1 = 10, DXT5 = 12 }
     public enum RenderTextureFormat { ARGB32 }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+    public enum RenderTextureReadWrite { Default }
     public enum TextureWrapMode { Repeat, Clamp }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-
-    [Flags]
-    public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4 }
+    public enum FilterMode { Point, Bilinear }
+    public enum MaterialGlobalIlluminationFlags { None = 0, EmissiveIsBlack = 4 }
 }
 
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsDeviceType { Null, OpenGLCore, Vulkan }
-    public enum ShaderPropertyType { Color, Vector, Float, Range, Texture }
+    public enum GraphicsDeviceType { Null, OpenGLCore }
+    public enum ShaderPropertyType { Color, Range, Texture }
 }

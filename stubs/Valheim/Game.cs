@@ -54,7 +54,7 @@ public class Player : Humanoid
 
 public class MessageHud : MonoBehaviour
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { TopLeft = 1 }
 }
 
 public class VisEquipment : MonoBehaviour
@@ -116,9 +116,9 @@ public class SE_Stats : StatusEffect
 
 public class HitData
 {
-    public enum DamageType { Blunt, Slash, Pierce, Fire, Frost, Lightning, Poison, Spirit }
+    public enum DamageType { Fire, Frost }
 
-    public enum DamageModifier { Normal, Resistant, Weak, Immune }
+    public enum DamageModifier { Normal, Resistant }
 
     [Serializable]
     public struct DamageModPair

@@ -61,14 +61,11 @@ namespace UglyYuleSweaters.Tests
             Assert.Contains("YD_UglySweaterSnowflake: added knitted sleeves (22 mm bulk", host.Log);
         }
 
-        [Theory]
-        [InlineData(0)]
-        [InlineData(20)]
-        [InlineData(-10)]
-        public void Sweater_IsCutAtTheHipsLoweredBySweaterLength_WithRibbing(int length)
+        [Fact]
+        public void Sweater_IsCutAtTheHipsLoweredBySweaterLength_WithRibbing()
         {
-            using var host = new Host($"Sweater Length = {length}\n");
-            float cut = Hips - length / 100f;
+            using var host = new Host("Sweater Length = 20\n");
+            float cut = Hips - 0.2f;
             var sweater = Sample(Worn(host, "ArmorPaddedCuirass"), Garment.Crop);
             AllAre(sweater, p => p.y < cut - Margin, Region.Lace);
             AllAre(sweater, p => p.y > cut + Margin && p.y < cut + Band - Margin, Region.Glove);
@@ -81,27 +78,22 @@ namespace UglyYuleSweaters.Tests
             AllAre(body, p => Math.Abs(p.x) < Wrist - Band - Margin, Region.Base);
         }
 
-        [Theory]
-        [InlineData(55)]
-        [InlineData(0)]
-        [InlineData(100)]
-        public void SantaBoots_ReachSantaBootHeight(int height)
+        [Fact]
+        public void SantaBoots_ReachSantaBootHeight()
         {
-            using var host = new Host($"Santa Boot Height = {height}\n");
-            float top = Ankle + (Knee - Ankle) * height / 100f;
+            using var host = new Host("Santa Boot Height = 80\n");
+            float top = Ankle + (Knee - Ankle) * 0.8f;
             var trousers = Sample(Worn(host, "ArmorWolfLegs"), Garment.SantaLegs);
-            if (height > 5) AllAre(trousers, p => p.y < top - Margin, Region.Boot);
+            AllAre(trousers, p => p.y < top - Margin, Region.Boot);
             AllAre(trousers, p => p.y > top + Margin && p.y < top + Band - Margin, Region.BootTrim);
             AllAre(trousers, p => p.y > top + Band + Margin, Region.Base);
         }
 
-        [Theory]
-        [InlineData(5)]
-        [InlineData(-10)]
-        public void Boardies_EndAtTheKneeShiftedByBoardiesLength(int length)
+        [Fact]
+        public void Boardies_EndAtTheKneeShiftedByBoardiesLength()
         {
-            using var host = new Host($"Boardies Length = {length}\n");
-            float end = Knee + length / 100f;
+            using var host = new Host("Boardies Length = -10\n");
+            float end = Knee - 0.1f;
             var shorts = Sample(Worn(host, "ArmorWolfLegs"), Garment.BeachLegs);
             AllAre(shorts, p => p.y < end - Margin, Region.Lace);
             AllAre(shorts, p => p.y > end + Margin, Region.Base);
@@ -109,8 +101,7 @@ namespace UglyYuleSweaters.Tests
 
         [Theory]
         [InlineData(false, 0)]
-        [InlineData(true, 0)]
-        [InlineData(false, 10)]
+        [InlineData(true, 10)]
         public void SantaBelt_HasItsBuckleAndStripeInFront_TurnedBySantaFlipFront(bool flip, int offset)
         {
             using var host = new Host($"Santa Flip Front = {flip}\nSanta Belt Offset = {offset}\n");

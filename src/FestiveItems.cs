@@ -697,7 +697,7 @@ namespace UglyYuleSweaters
                 }
             }
             if (Plugin.FullSetBonuses.Value && db.m_StatusEffects != null)
-                foreach (var set in new[] { FestiveSet.UglyYule, FestiveSet.Santa })
+                foreach (var set in new[] { FestiveSet.UglyYule, FestiveSet.Santa, FestiveSet.Summer })
                 {
                     var se = SetEffect(set);
                     if (!db.m_StatusEffects.Contains(se)) db.m_StatusEffects.Add(se);

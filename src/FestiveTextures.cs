@@ -309,10 +309,11 @@ namespace UglyYuleSweaters
         {
             if (src == null) return null;
 
-            // The cache key includes every input that changes the result, including the debug-grid
-            // setting and the mesh identity, so toggling them produces a new texture rather than a
-            // stale one.
-            string key = $"{src.GetInstanceID()}_{tileX2}_{tileY2}_{chestMotifs}_{pattern}_{stitchesAcross}_{shadeStrength:F2}_{Plugin.DebugUvGrid.Value}_{(regionMesh != null && regionMesh.sharedMesh != null ? regionMesh.sharedMesh.GetInstanceID() : 0)}_{garment}";
+            // The cache key includes every input read here that changes the result, including the
+            // look and debug-grid settings and the mesh identity, so toggling them produces a new
+            // texture rather than a stale one.
+            string key = $"{src.GetInstanceID()}_{tileX2}_{tileY2}_{chestMotifs}_{pattern}_{stitchesAcross}_{shadeStrength:F2}_{Plugin.DebugUvGrid.Value}_{(regionMesh != null && regionMesh.sharedMesh != null ? regionMesh.sharedMesh.GetInstanceID() : 0)}_{garment}"
+                       + $"_{Plugin.FlipPatternVertically.Value}_{Plugin.PatternScale.Value}_{Plugin.SantaFurFromBase.Value}_{Plugin.TextureSize.Value}";
             if (TextureCache.TryGetValue(key, out var cached) && cached != null) return cached;
 
             var sw = System.Diagnostics.Stopwatch.StartNew();

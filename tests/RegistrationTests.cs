@@ -77,6 +77,7 @@ namespace UglyYuleSweaters.Tests
                 Assert.Equal("Red velvet, white fur, one heroic belt. Somebody has to deliver the mead.", coat.m_description);
             }
             Assert.Contains(effect, host.World.ObjectDB.m_StatusEffects);
+            Assert.Contains(FestiveItems.SetEffect(FestiveSet.Summer), host.World.ObjectDB.m_StatusEffects);
         }
 
         [Fact]

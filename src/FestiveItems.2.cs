@@ -15,6 +15,6 @@ namespace UglyYuleSweaters
     /// </summary>
     enum Region : byte
     {
-        None, Base, Trim, Belt, Buckle, Boot, BootTrim, Glove, Lace, Yarn, Cuff,
+        None, Base, Trim, Belt, Buckle, Boot, BootTrim, Rib, Hidden, Fill, Sleeve,
     }
 }

@@ -122,9 +122,9 @@ namespace UglyYuleSweaters
                     var p = px[pi];
 
                     byte r = regions != null ? regions[pi] : (byte)0;
-                    // Yarn and cuff regions are forced opaque, and gloves only where nearly
+                    // Fill and sleeve regions are forced opaque, and ribbing only where nearly
                     // transparent, so the mask test below does not skip them.
-                    if (r == (byte)Region.Yarn || r == (byte)Region.Cuff || (r == (byte)Region.Glove && p.a < 8))
+                    if (r == (byte)Region.Fill || r == (byte)Region.Sleeve || (r == (byte)Region.Rib && p.a < 8))
                         p.a = 255;
                     if (hasMask && p.a < 8) continue;
 
@@ -144,21 +144,21 @@ namespace UglyYuleSweaters
 
                     Color pc;
                     byte reg = regions != null ? regions[pi] : (byte)0;
-                    if (reg == (byte)Region.Lace)
+                    if (reg == (byte)Region.Hidden)
                     {
-                        // Lace pixels keep their colour but become fully transparent.
+                        // Hidden pixels keep their colour but become fully transparent.
                         px[pi] = new Color32(p.r, p.g, p.b, 0);
                         continue;
                     }
-                    if (reg == (byte)Region.Glove)
+                    if (reg == (byte)Region.Rib)
                     {
                         pc = FestivePatterns.RibColor(pattern, cellI);
                     }
-                    else if (reg == (byte)Region.Yarn)
+                    else if (reg == (byte)Region.Fill)
                     {
                         pc = Co(cellI, cellJCell);
                     }
-                    else if (reg == (byte)Region.Cuff)
+                    else if (reg == (byte)Region.Sleeve)
                     {
                         pc = FestivePatterns.SleeveColor(pattern, cellJCell);
                     }

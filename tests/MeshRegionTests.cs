@@ -67,14 +67,14 @@ namespace UglyYuleSweaters.Tests
             using var host = new Host("Sweater Length = 20\n");
             float cut = Hips - 0.2f;
             var sweater = Sample(Worn(host, "ArmorPaddedCuirass"), Garment.Crop);
-            AllAre(sweater, p => p.y < cut - Margin, Region.Lace);
-            AllAre(sweater, p => p.y > cut + Margin && p.y < cut + Band - Margin, Region.Glove);
+            AllAre(sweater, p => p.y < cut - Margin, Region.Hidden);
+            AllAre(sweater, p => p.y > cut + Margin && p.y < cut + Band - Margin, Region.Rib);
             AllAre(sweater, p => p.y > cut + Band + Margin && p.y < Neck - Band - Margin, Region.Base);
-            AllAre(sweater, p => p.y > Neck - Band + Margin, Region.Glove);
+            AllAre(sweater, p => p.y > Neck - Band + Margin, Region.Rib);
 
             var body = Sample(Body(host), Garment.Crop).Where(s => Math.Abs(s.P.x) > 0.2f && Math.Abs(s.P.y - 1.45f) < 0.1f).ToList();
-            AllAre(body, p => Math.Abs(p.x) > Wrist + Margin, Region.Lace);
-            AllAre(body, p => Math.Abs(p.x) < Wrist - Margin && Math.Abs(p.x) > Wrist - Band + Margin, Region.Glove);
+            AllAre(body, p => Math.Abs(p.x) > Wrist + Margin, Region.Hidden);
+            AllAre(body, p => Math.Abs(p.x) < Wrist - Margin && Math.Abs(p.x) > Wrist - Band + Margin, Region.Rib);
             AllAre(body, p => Math.Abs(p.x) < Wrist - Band - Margin, Region.Base);
         }
 
@@ -95,7 +95,7 @@ namespace UglyYuleSweaters.Tests
             using var host = new Host("Boardies Length = -10\n");
             float end = Knee - 0.1f;
             var shorts = Sample(Worn(host, "ArmorWolfLegs"), Garment.BeachLegs);
-            AllAre(shorts, p => p.y < end - Margin, Region.Lace);
+            AllAre(shorts, p => p.y < end - Margin, Region.Hidden);
             AllAre(shorts, p => p.y > end + Margin, Region.Base);
         }
 

@@ -1,6 +1,4 @@
 using System;
-using BepInEx;
-using HarmonyLib;
 using UnityEngine;
 
 namespace UglyYuleSweaters
@@ -14,18 +12,18 @@ namespace UglyYuleSweaters
         private const int ZoneRows = 21;
         internal const int RowPeriod = 36;
 
-        internal static readonly UnityEngine.Color Red = new UnityEngine.Color(0.72f, 0.07f, 0.09f);
-        internal static readonly UnityEngine.Color DarkRed = new UnityEngine.Color(0.42f, 0.03f, 0.05f);
-        internal static readonly UnityEngine.Color Green = new UnityEngine.Color(0.05f, 0.4f, 0.16f);
-        internal static readonly UnityEngine.Color DarkGreen = new UnityEngine.Color(0.03f, 0.24f, 0.1f);
-        internal static readonly UnityEngine.Color White = new UnityEngine.Color(0.95f, 0.93f, 0.88f);
-        internal static readonly UnityEngine.Color Gold = new UnityEngine.Color(0.98f, 0.76f, 0.18f);
-        internal static readonly UnityEngine.Color Teal = new UnityEngine.Color(0.02f, 0.55f, 0.58f);
-        internal static readonly UnityEngine.Color Navy = new UnityEngine.Color(0.05f, 0.1f, 0.33f);
-        internal static readonly UnityEngine.Color SurfBlue = new UnityEngine.Color(0.08f, 0.38f, 0.86f);
-        internal static readonly UnityEngine.Color Sand = new UnityEngine.Color(0.96f, 0.84f, 0.5f);
-        internal static readonly UnityEngine.Color Trunk = new UnityEngine.Color(0.45f, 0.27f, 0.12f);
-        internal static readonly UnityEngine.Color Leaf = new UnityEngine.Color(0.2f, 0.72f, 0.22f);
+        internal static readonly Color Red = new Color(0.72f, 0.07f, 0.09f);
+        internal static readonly Color DarkRed = new Color(0.42f, 0.03f, 0.05f);
+        internal static readonly Color Green = new Color(0.05f, 0.4f, 0.16f);
+        internal static readonly Color DarkGreen = new Color(0.03f, 0.24f, 0.1f);
+        internal static readonly Color White = new Color(0.95f, 0.93f, 0.88f);
+        internal static readonly Color Gold = new Color(0.98f, 0.76f, 0.18f);
+        internal static readonly Color Teal = new Color(0.02f, 0.55f, 0.58f);
+        internal static readonly Color Navy = new Color(0.05f, 0.1f, 0.33f);
+        internal static readonly Color SurfBlue = new Color(0.08f, 0.38f, 0.86f);
+        internal static readonly Color Sand = new Color(0.96f, 0.84f, 0.5f);
+        internal static readonly Color Trunk = new Color(0.45f, 0.27f, 0.12f);
+        internal static readonly Color Leaf = new Color(0.2f, 0.72f, 0.22f);
 
         /// <summary>
         /// A modulo that never returns a negative result, so negative columns and ranks still land
@@ -52,7 +50,7 @@ namespace UglyYuleSweaters
         }
 
         // A 7-row band: solid edges, a plain row inside each, a zigzag in the middle three.
-        private static UnityEngine.Color Band(int i, int r, UnityEngine.Color a, UnityEngine.Color b)
+        private static Color Band(int i, int r, Color a, Color b)
         {
             // Ranks 0 and 6 are the solid edges, 1 and 5 the plain rows; only ranks 2 to 4 reach
             // the zigzag, as 0 to 2.
@@ -62,8 +60,8 @@ namespace UglyYuleSweaters
         }
 
         // The 21-row middle zone: the chest motif near the centre column, the small motif tiled beside it.
-        private static UnityEngine.Color Zone(int i, int j, string[] hero, string[] small, int smallPeriod,
-            Func<char, UnityEngine.Color?> ink, UnityEngine.Color bg, bool mirrorHero = true, int heroTop = -1)
+        private static Color Zone(int i, int j, string[] hero, string[] small, int smallPeriod,
+            Func<char, Color?> ink, Color bg, bool mirrorHero = true, int heroTop = -1)
         {
             // The chest motif is drawn only in the first repeat, j from 0 to 35; every other
             // repeat shows the small motif alone.
@@ -83,7 +81,7 @@ namespace UglyYuleSweaters
                 foreach (string row in hero) heroWide = Mathf.Max(heroWide, mirrorHero ? row.Length - 1 : row.Length / 2);
                 // Centres the motif in the 21-row zone that starts at rank 7; a 19-row motif gets
                 // top row 7 + (21 - 19) / 2 = 8.
-                int heroTopRow = heroTop >= 0 ? heroTop : 7 + (ZoneRows - hero.Length) / 2;
+                int heroTopRow = heroTop >= 0 ? heroTop : ZoneTop + (ZoneRows - hero.Length) / 2;
                 // The motif is kept one column wider than itself, so a column of plain ground
                 // separates it from the tiled small motifs.
                 if (col <= heroWide + 1)
@@ -94,7 +92,7 @@ namespace UglyYuleSweaters
                     int c = mirrorHero ? col : i + heroWide;   // unmirrored art is centred on the middle column
                     if (r >= 0 && r < hero.Length && c >= 0 && c < hero[r].Length)
                     {
-                        UnityEngine.Color? heroHit = ink(hero[r][c]);
+                        Color? heroHit = ink(hero[r][c]);
                         if (heroHit.HasValue) return heroHit.Value;
                     }
                     return bg;   // off-motif: the ground
@@ -109,12 +107,12 @@ namespace UglyYuleSweaters
             int phase = Mod(col - gapW, smallPeriod) - 1;
             // The small motif is centred in the zone the same way as the chest motif; a 9-row
             // motif gets top row 13.
-            int top = 7 + (ZoneRows - small.Length) / 2;
-            UnityEngine.Color? hit = ink(Motif(small, phase, rank - top));
+            int top = ZoneTop + (ZoneRows - small.Length) / 2;
+            Color? hit = ink(Motif(small, phase, rank - top));
             return hit ?? bg;
         }
 
-        internal static UnityEngine.Color Stitch(FestivePattern pattern, int i, int j)
+        internal static Color Stitch(FestivePattern pattern, int i, int j)
         {
             switch (pattern)
             {
@@ -135,7 +133,7 @@ namespace UglyYuleSweaters
         }
 
         /// <summary>Snowman: white/red zigzag bands, the snowman on the chest over navy.</summary>
-        private static UnityEngine.Color SnowmanChart(int i, int j)
+        private static Color SnowmanChart(int i, int j)
         {
             int rank = Mod(j, Period);
             // Ranks 0 to 6 and 28 to 34 are the two zigzag bands, rank 35 is a single row of
@@ -149,7 +147,7 @@ namespace UglyYuleSweaters
         /// <summary>
         /// Characters that map to null are left as the ground colour by Zone.
         /// </summary>
-        private static UnityEngine.Color? SnowmanInk(char c)
+        private static Color? SnowmanInk(char c)
         {
             switch (c)
             {
@@ -162,37 +160,37 @@ namespace UglyYuleSweaters
         }
 
         /// <summary>Reindeer: white/green bands, the reindeer once over dark red. White 'x', red 'r', coal 'k'.</summary>
-        private static UnityEngine.Color ReindeerChart(int i, int j)
+        private static Color ReindeerChart(int i, int j)
         {
             int rank = Mod(j, Period);
             if (rank < 7) return Band(i, rank, White, Green);
             if (rank >= 28 && rank < 35) return Band(i, rank - 28, White, Green);
             if (rank >= 35) return DarkRed;
             return Zone(i, j, HeroReindeer, Reindeer17, 20,
-                c => c == 'x' ? (UnityEngine.Color?)White : c == 'r' ? (UnityEngine.Color?)Red : c == 'k' ? (UnityEngine.Color?)Coal : null, DarkRed);
+                c => c == 'x' ? White : c == 'r' ? Red : c == 'k' ? Coal : null, DarkRed);
         }
 
         /// <summary>Snowflake: white/green bands, the star once over red. White 'x' and '#'.</summary>
-        private static UnityEngine.Color SnowflakeChart(int i, int j)
+        private static Color SnowflakeChart(int i, int j)
         {
             int rank = Mod(j, Period);
             if (rank < 7) return Band(i, rank, White, Green);
             if (rank >= 28 && rank < 35) return Band(i, rank - 28, White, Green);
             if (rank >= 35) return Red;
-            return Zone(i, j, HeroSnowflake, Snowflake9, 12, c => (c == 'x' || c == '#') ? (UnityEngine.Color?)White : null, Red);
+            return Zone(i, j, HeroSnowflake, Snowflake9, 12, c => (c == 'x' || c == '#') ? White : null, Red);
         }
 
         /// <summary>Tannenbaum: red/white bands, the tree once. '*' gold, '#' white, 'r' red, tree green.</summary>
-        private static UnityEngine.Color TannenbaumChart(int i, int j)
+        private static Color TannenbaumChart(int i, int j)
         {
             int rank = Mod(j, Period);
             if (rank < 7) return Band(i, rank, Red, White);
             if (rank >= 28 && rank < 35) return Band(i, rank - 28, Red, White);
             if (rank >= 35) return Green;
-            return Zone(i, j, HeroTree, Tree9, 12, c => c == '*' || c == 'g' ? (UnityEngine.Color?)Gold : c == '#' || c == 'x' ? (UnityEngine.Color?)White : c == 'r' ? (UnityEngine.Color?)Red : (c == 't' || c == '|') ? (UnityEngine.Color?)DarkRed : null, Green);
+            return Zone(i, j, HeroTree, Tree9, 12, c => c == '*' || c == 'g' ? Gold : c == '#' || c == 'x' ? White : c == 'r' ? Red : (c == 't' || c == '|') ? DarkRed : null, Green);
         }
 
-        private static UnityEngine.Color CandyCaneChart(int i, int j)
+        private static Color CandyCaneChart(int i, int j)
         {
             // Diagonal stripes three stitches wide in a repeat of 8: even stripes white, stripe 3
             // green, stripes 1, 5 and 7 red. C# division truncates toward zero, so negative i + j
@@ -202,7 +200,7 @@ namespace UglyYuleSweaters
         }
 
         /// <summary>Tartan: red and green checks with white stripes and dark-green overchecks. Repeats every 16 both ways.</summary>
-        private static UnityEngine.Color TartanChart(int i, int j)
+        private static Color TartanChart(int i, int j)
         {
             int u = Mod(i, 16);
             int v = Mod(j, 16);
@@ -218,7 +216,7 @@ namespace UglyYuleSweaters
         }
 
         /// <summary>Bondi Santa: the kangaroo in a Santa hat on teal.</summary>
-        private static System.Nullable<UnityEngine.Color> BondiInk(char c)
+        private static Color? BondiInk(char c)
         {
             switch (c)
             {
@@ -235,7 +233,7 @@ namespace UglyYuleSweaters
             }
         }
 
-        private static UnityEngine.Color BondiSantaChart(int i, int j)
+        private static Color BondiSantaChart(int i, int j)
         {
             int rank = Mod(j, Period);
             // This chart has single red and white rows at the repeat edges instead of zigzag
@@ -257,7 +255,7 @@ namespace UglyYuleSweaters
             return Motif(m, i - (cx - half), j - (cy - half)) == '#';
         }
 
-        private static System.Nullable<UnityEngine.Color> KoalaInk(char c)
+        private static Color? KoalaInk(char c)
         {
             switch (c)
             {
@@ -276,7 +274,7 @@ namespace UglyYuleSweaters
         }
 
         /// <summary>Koala: the koala in a Santa hat, gum leaves beside it, over green.</summary>
-        private static UnityEngine.Color KoalaChart(int i, int j)
+        private static Color KoalaChart(int i, int j)
         {
             // Rank 0 red and rank 1 white, the zone from 2, a zigzag band at 25 to 31, then green
             // to 35.
@@ -289,7 +287,7 @@ namespace UglyYuleSweaters
         }
 
         /// <summary>Boardies: wavy stripes, shifted by the swell of each column.</summary>
-        private static UnityEngine.Color BoardiesChart(int i, int j)
+        private static Color BoardiesChart(int i, int j)
         {
             // Swell may be negative; Mod keeps both the table index and the stripe rank in range.
             // A 12-rank stripe cycle is lifted by up to 2 ranks per column.
@@ -373,8 +371,8 @@ namespace UglyYuleSweaters
             ".wwwwwwwww.", "..wwwwwww.." };
 
         // The carrot and the snowman's coal.
-        internal static readonly UnityEngine.Color Carrot = new UnityEngine.Color(0.95f, 0.45f, 0.08f);
-        internal static readonly UnityEngine.Color Coal = new UnityEngine.Color(0.07f, 0.06f, 0.06f);
+        internal static readonly Color Carrot = new Color(0.95f, 0.45f, 0.08f);
+        internal static readonly Color Coal = new Color(0.07f, 0.06f, 0.06f);
 
         private static readonly string[] Reindeer17 = new string[] {
             "..x...x..........",
@@ -413,10 +411,10 @@ namespace UglyYuleSweaters
             "....kkk.kkkkk..",
             "...kkk.....kkk.",
             "kkkkkk.......kk" };
-        internal static readonly UnityEngine.Color Roo = new UnityEngine.Color(0.78f, 0.5f, 0.26f);
-        internal static readonly UnityEngine.Color RooEar = new UnityEngine.Color(0.55f, 0.31f, 0.2f);
-        internal static readonly UnityEngine.Color RooBelly = new UnityEngine.Color(0.93f, 0.77f, 0.55f);
-        internal static readonly UnityEngine.Color Board = new UnityEngine.Color(0.98f, 0.85f, 0.3f);
+        internal static readonly Color Roo = new Color(0.78f, 0.5f, 0.26f);
+        internal static readonly Color RooEar = new Color(0.55f, 0.31f, 0.2f);
+        internal static readonly Color RooBelly = new Color(0.93f, 0.77f, 0.55f);
+        internal static readonly Color Board = new Color(0.98f, 0.85f, 0.3f);
 
         // The koala in a Santa hat: red 'r', white 'W' brim, grey 'g' fur, pink 'p' ears.
         private static readonly string[] HeroKoala = new string[] {
@@ -436,25 +434,25 @@ namespace UglyYuleSweaters
             "..LB...",
             ".LLB...",
             ".LL...." };
-        internal static readonly UnityEngine.Color KoalaGrey = new UnityEngine.Color(0.55f, 0.57f, 0.61f);
-        internal static readonly UnityEngine.Color KoalaLight = new UnityEngine.Color(0.80f, 0.82f, 0.83f);
-        internal static readonly UnityEngine.Color KoalaPink = new UnityEngine.Color(0.90f, 0.75f, 0.75f);
-        internal static readonly UnityEngine.Color GumLeafGreen = new UnityEngine.Color(0.59f, 0.78f, 0.55f);
+        internal static readonly Color KoalaGrey = new Color(0.55f, 0.57f, 0.61f);
+        internal static readonly Color KoalaLight = new Color(0.80f, 0.82f, 0.83f);
+        internal static readonly Color KoalaPink = new Color(0.90f, 0.75f, 0.75f);
+        internal static readonly Color GumLeafGreen = new Color(0.59f, 0.78f, 0.55f);
 
         /// <summary>The stripe offset of each column in a 10-column wave.</summary>
         private static readonly int[] Swell = new int[] { 0, 1, 2, 2, 1, 0, -1, -2, -2, -1 };
-        internal static readonly UnityEngine.Color Black = new UnityEngine.Color(0.06f, 0.05f, 0.05f);
-        internal static readonly UnityEngine.Color Fur = new UnityEngine.Color(0.86f, 0.85f, 0.83f);
-        internal static readonly UnityEngine.Color FurShadow = new UnityEngine.Color(0.74f, 0.74f, 0.76f);
-        internal static readonly UnityEngine.Color Velvet = new UnityEngine.Color(0.78f, 0.04f, 0.06f);
-        internal static readonly UnityEngine.Color VelvetDark = new UnityEngine.Color(0.64f, 0.03f, 0.05f);
+        internal static readonly Color Black = new Color(0.06f, 0.05f, 0.05f);
+        internal static readonly Color Fur = new Color(0.86f, 0.85f, 0.83f);
+        internal static readonly Color FurShadow = new Color(0.74f, 0.74f, 0.76f);
+        internal static readonly Color Velvet = new Color(0.78f, 0.04f, 0.06f);
+        internal static readonly Color VelvetDark = new Color(0.64f, 0.03f, 0.05f);
 
         private static readonly string[] Star7 = new string[] {
             "...#...", "..###..", "#######", ".#####.", "..###..", ".##.##.", "#.....#" };
         private static readonly string[] StarSmall5 = new string[] {
             "..#..", ".###.", "#####", ".#.#.", "#...#" };
 
-        internal static UnityEngine.Color RegionColor(Region r, int i, int j)
+        internal static Color RegionColor(Region r, int i, int j)
         {
             switch (r)
             {
@@ -464,15 +462,15 @@ namespace UglyYuleSweaters
                     return Mod(i * 7 + j * 3, 5) == 0 ? FurShadow : Fur;
                 case Region.Belt: return Black;
                 case Region.Buckle: return Gold;
-                case Region.Boot: return new UnityEngine.Color(0.09f, 0.08f, 0.08f);
+                case Region.Boot: return new Color(0.09f, 0.08f, 0.08f);
                 default: return VelvetAt(i, j);
             }
         }
 
         /// <summary>The ribbing: the pattern's colour, every second column darkened.</summary>
-        internal static UnityEngine.Color RibColor(FestivePattern p, int i)
+        internal static Color RibColor(FestivePattern p, int i)
         {
-            UnityEngine.Color rib;
+            Color rib;
             switch (p)
             {
                 case FestivePattern.Reindeer: rib = Green; break;
@@ -484,13 +482,13 @@ namespace UglyYuleSweaters
             }
             // Odd columns, negative ones included, are darkened to three quarters, which gives the
             // rib its two-column look.
-            return Mod(i, 2) != 0 ? new UnityEngine.Color(rib.r * 0.75f, rib.g * 0.75f, rib.b * 0.75f) : rib;
+            return Mod(i, 2) != 0 ? new Color(rib.r * 0.75f, rib.g * 0.75f, rib.b * 0.75f) : rib;
         }
 
         /// <summary>The sleeves: the strand colour with a two-rank stripe of the ground every 12 ranks.</summary>
-        internal static UnityEngine.Color SleeveColor(FestivePattern p, int j)
+        internal static Color SleeveColor(FestivePattern p, int j)
         {
-            UnityEngine.Color strand, ground;
+            Color strand, ground;
             switch (p)
             {
                 case FestivePattern.Snowflake: strand = Red; ground = White; break;
@@ -511,13 +509,13 @@ namespace UglyYuleSweaters
         }
 
         /// <summary>The fur trim: white, quilted.</summary>
-        private static UnityEngine.Color FurTrim(int i, int j)
+        private static Color FurTrim(int i, int j)
         {
             return Mod(i * 7 + j * 3, 5) == 0 ? FurShadow : Fur;
         }
 
         /// <summary>The suits' velvet: dark red diapering.</summary>
-        private static UnityEngine.Color VelvetAt(int i, int j)
+        private static Color VelvetAt(int i, int j)
         {
             // One stitch in 11 on a diagonal lattice is darker; 3 and 5 keep the darker stitches
             // scattered rather than in straight lines.
@@ -525,12 +523,12 @@ namespace UglyYuleSweaters
         }
 
         /// <summary>The Santa coat: plain velvet everywhere.</summary>
-        private static UnityEngine.Color SantaCoatChart(int i, int j)
+        private static Color SantaCoatChart(int i, int j)
         {
             return VelvetAt(i, j);
         }
 
-        private static UnityEngine.Color SantaCoatChartOld(int i, int j)
+        private static Color SantaCoatChartOld(int i, int j)
         {
             // This chart repeats every 50 ranks, not 36: fur at ranks 0 to 4 and 46 to 49, the
             // belt at 22 to 26.
@@ -554,12 +552,12 @@ namespace UglyYuleSweaters
             return VelvetAt(i, j);
         }
 
-        private static UnityEngine.Color SantaTrousersChart(int i, int j)
+        private static Color SantaTrousersChart(int i, int j)
         {
             return VelvetAt(i, j);
         }
 
-        private static UnityEngine.Color SantaTrousersChartOld(int i, int j)
+        private static Color SantaTrousersChartOld(int i, int j)
         {
             // Ranks 0 to 5 of every 50 are fur, 6 to 8 black, and the rest velvet.
             int rank = Mod(j, 50);

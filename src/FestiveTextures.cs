@@ -95,7 +95,7 @@ namespace UglyYuleSweaters
             int tw = iMax - iMin + 1, th = jMax - jMin + 1;
             Color[] table = null;
             // The stitch colour table is only precomputed when it stays within four million cells;
-            // otherwise Co falls back to computing each stitch directly.
+            // otherwise CellColor falls back to computing each stitch directly.
             if ((long)tw * th <= 4_000_000L)
             {
                 table = new Color[tw * th];
@@ -105,7 +105,7 @@ namespace UglyYuleSweaters
             }
             // The unsigned casts fold the below-zero and above-size checks into one comparison
             // each.
-            Color Co(int ci, int cj) => table != null && (uint)(ci - iMin) < (uint)tw && (uint)(cj - jMin) < (uint)th
+            Color CellColor(int ci, int cj) => table != null && (uint)(ci - iMin) < (uint)tw && (uint)(cj - jMin) < (uint)th
                 ? table[(cj - jMin) * tw + (ci - iMin)]
                 : FestivePatterns.Stitch(pattern, ci, cj);
 
@@ -114,36 +114,35 @@ namespace UglyYuleSweaters
                 // Pattern rows count from the top unless flipping is enabled, because the pixel
                 // array starts at the bottom row.
                 int row = flip ? y : h - 1 - y;
-                int cellJ = row / stitch;
+                int stitchRow = row / stitch;
                 float fy = (row % stitch) * inv;
                 for (int x = 0; x < w; x++)
                 {
                     int pi = y * w + x;
                     var p = px[pi];
 
-                    byte r = regions != null ? regions[pi] : (byte)0;
+                    byte reg = regions != null ? regions[pi] : (byte)0;
                     // Fill and sleeve regions are forced opaque, and ribbing only where nearly
                     // transparent, so the mask test below does not skip them.
-                    if (r == (byte)Region.Fill || r == (byte)Region.Sleeve || (r == (byte)Region.Rib && p.a < 8))
+                    if (reg == (byte)Region.Fill || reg == (byte)Region.Sleeve || (reg == (byte)Region.Rib && p.a < 8))
                         p.a = 255;
                     if (hasMask && p.a < 8) continue;
 
                     int cellI = x / stitch + offI;
                     float fx = (x % stitch) * inv;
-                    int cellJCell = cellJ + offJ;
+                    int cellJ = stitchRow + offJ;
                     float localFY = fy;
                     if (mapU != null && !float.IsNaN(mapU[pi]))
                     {
                         float su = mapU[pi] + 0.5f;
                         cellI = Mathf.FloorToInt(su); fx = su - cellI;
-                        cellJCell = Mathf.FloorToInt(mapV[pi]); localFY = mapV[pi] - cellJCell;
+                        cellJ = Mathf.FloorToInt(mapV[pi]); localFY = mapV[pi] - cellJ;
                     }
 
                     // The debug grid replaces the pattern entirely while keeping the source alpha.
-                    if (grid) { px[pi] = FestiveTextures.GridPixel(x, row, w, h, p.a); continue; }
+                    if (grid) { px[pi] = GridPixel(x, row, w, h, p.a); continue; }
 
                     Color pc;
-                    byte reg = regions != null ? regions[pi] : (byte)0;
                     if (reg == (byte)Region.Hidden)
                     {
                         // Hidden pixels keep their colour but become fully transparent.
@@ -156,29 +155,29 @@ namespace UglyYuleSweaters
                     }
                     else if (reg == (byte)Region.Fill)
                     {
-                        pc = Co(cellI, cellJCell);
+                        pc = CellColor(cellI, cellJ);
                     }
                     else if (reg == (byte)Region.Sleeve)
                     {
-                        pc = FestivePatterns.SleeveColor(pattern, cellJCell);
+                        pc = FestivePatterns.SleeveColor(pattern, cellJ);
                     }
-                    else if (reg > 1)
+                    else if (reg > (byte)Region.Base)
                     {
-                        pc = FestivePatterns.RegionColor((Region)reg, cellI, cellJCell);
+                        pc = FestivePatterns.RegionColor((Region)reg, cellI, cellJ);
                     }
                     else
                     {
                         // With the fur option, bright base pixels (above 1.45 times the mean)
                         // become white fur trim instead of the pattern.
-                        pc = furTrim && FestiveTextures.Lum(p) > furCut
+                        pc = furTrim && Lum(p) > furCut
                             ? FestivePatterns.Fur
-                            : Co(cellI, cellJCell);
+                            : CellColor(cellI, cellJ);
                     }
 
                     // Shade is pixel brightness relative to the texture mean, clamped to
                     // minShade..1.25 and blended in by shadeStrength, then multiplied by the knit
                     // stitch relief.
-                    float shade = broad != null ? broad[pi] : FestiveTextures.Lum(p) / meanLum;
+                    float shade = broad != null ? broad[pi] : Lum(p) / meanLum;
                     float mul = Mathf.Lerp(1f, Mathf.Clamp(shade, minShade, 1.25f), shadeStrength)
                               * (knitted ? FestivePatterns.KnitShade(fx, localFY) : 1f);
                     px[pi] = new Color32((byte)Mathf.Clamp(pc.r * mul * 255f, 0, 255),

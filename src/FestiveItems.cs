@@ -375,12 +375,11 @@ namespace UglyYuleSweaters
                     var tex = toned.GetTexture(prop);
                     if (tex == null) continue;
                     bool santaCoat = def.Pattern == FestivePattern.SantaCoat;
-                    bool sweaterSleeves = def.Set == FestiveSet.UglyYule && def.Slot == Slot.Chest && Plugin.SweaterSleeves.Value;
-                    bool coatWrap = prop == "_ChestTex" && (santaCoat || sweaterSleeves);
+                    bool coatWrap = prop == "_ChestTex" && (santaCoat || knitSleeves);
                     // Santa's coat and the sleeved sweater wrap their chest paint to the body model;
                     // WrapPatterns does the same for all chest and leg paint.
                     var wrapModel = coatWrap || (Plugin.WrapPatterns.Value && (prop == "_ChestTex" || prop == "_LegsTex")) ? BodyModel() : null;
-                    var wrap = coatWrap ? (sweaterSleeves ? Garment.Sweater : Garment.FurCoat) : Garment.Plain;
+                    var wrap = coatWrap ? (knitSleeves ? Garment.Sweater : Garment.FurCoat) : Garment.Plain;
                     toned.SetTexture(prop, FestiveTextures.KnitTexture(tex, def.Pattern, 280, def.ShadeStrength, wrapModel, wrap,
                         $"{def.PrefabName} body", false, false, true));
                 }
@@ -468,15 +467,15 @@ namespace UglyYuleSweaters
                             if (!src.HasProperty(prop) || src.GetTexture(prop) == null) continue;
                             if (m == null) m = new Material(src) { name = $"YD_UglyYule_{def.Pattern}_mesh" };
                             // Only a SkinnedMeshRenderer can be wrapped to the body model. For any
-                            // other renderer craft is null and the pattern is knitted flat.
-                            var craft = santa || crop || southern || Plugin.WrapPatterns.Value
+                            // other renderer regionMesh is null and the pattern is knitted flat.
+                            var regionMesh = santa || crop || southern || Plugin.WrapPatterns.Value
                                 ? r as SkinnedMeshRenderer : null;  // wrap to the body model
                             var garment = crop ? Garment.Crop
                                         : southern ? (def.Slot == Slot.Legs ? Garment.BeachLegs : Garment.BeachTorso)
                                         : santa ? (def.Slot == Slot.Legs ? Garment.SantaLegs : Garment.SantaBelt) : Garment.Plain;
-                            m.SetTexture(prop, FestiveTextures.KnitTexture(src.GetTexture(prop), def.Pattern, 110, def.ShadeStrength, craft, garment,
+                            m.SetTexture(prop, FestiveTextures.KnitTexture(src.GetTexture(prop), def.Pattern, 110, def.ShadeStrength, regionMesh, garment,
                                 def.PrefabName, false, false, true));
-                            if ((crop || southern) && craft != null)
+                            if ((crop || southern) && regionMesh != null)
                             {
                                 // A cut-out garment needs an alpha test. A _Cutoff at or below
                                 // 0.01 would let every transparent texel through, so it is raised

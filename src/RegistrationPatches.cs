@@ -1,6 +1,4 @@
-using BepInEx;
 using HarmonyLib;
-using UnityEngine;
 
 namespace UglyYuleSweaters
 {
